@@ -58,9 +58,13 @@ public abstract class HostRun : IDisposable
 
     protected string Config() => File.ReadAllText(ConfigPath);
 
-    protected void Restart()
+    /// <summary>
+    /// Quits the game and starts it again, doing what is given while it is stopped.
+    /// </summary>
+    protected void Restart(Action whileStopped = null)
     {
         Engine.Quit();
+        whileStopped?.Invoke();
         Program.Start();
     }
 
