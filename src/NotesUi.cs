@@ -215,9 +215,12 @@ public sealed class NotesUi
 
         _temporaryText = ReadFile(_temporaryPath);
         _permanentText = ReadFile(_permanentPath);
-        // The saved baselines equal the loaded text, so nothing is rewritten until an edit.
+        // The saved baselines equal the loaded text, so nothing is rewritten until an edit. A file
+        // that couldn't be read leaves a null baseline, so SaveNotes never overwrites it.
         _lastTemporarySaved = _temporaryText;
         _lastPermanentSaved = _permanentText;
+        _temporaryText ??= "";
+        _permanentText ??= "";
         LoadLayout();
         RebuildWordList();
         ApplyMenuColorSetting();
@@ -298,16 +301,17 @@ public sealed class NotesUi
         }
     }
 
-    static string ReadFile(string path)
+    string ReadFile(string path)
     {
         try
         {
             // Carriage returns are dropped on load, so the text only ever holds '\n' line breaks.
             return File.Exists(path) ? File.ReadAllText(path).Replace("\r", "") : "";
         }
-        catch
+        catch (Exception e)
         {
-            return "";
+            LogOnce(nameof(ReadFile), e);
+            return null;
         }
     }
 
@@ -1693,13 +1697,16 @@ public sealed class NotesUi
     {
         try
         {
-            // Only pages that changed since their last write are saved.
-            if (!string.Equals(_temporaryText, _lastTemporarySaved, StringComparison.Ordinal))
+            // Only pages that changed since their last write are saved, and none whose file
+            // couldn't be read.
+            if (_lastTemporarySaved != null
+                && !string.Equals(_temporaryText, _lastTemporarySaved, StringComparison.Ordinal))
             {
                 File.WriteAllText(_temporaryPath, _temporaryText);
                 _lastTemporarySaved = _temporaryText;
             }
-            if (!string.Equals(_permanentText, _lastPermanentSaved, StringComparison.Ordinal))
+            if (_lastPermanentSaved != null
+                && !string.Equals(_permanentText, _lastPermanentSaved, StringComparison.Ordinal))
             {
                 File.WriteAllText(_permanentPath, _permanentText);
                 _lastPermanentSaved = _permanentText;

@@ -48,6 +48,17 @@ public class JobTests : HostRun
         Assert.Equal("abcd\n", Notes("temporary.txt"));
         Restart();
         Assert.Contains("Label 160,170 4000x22 #FFFFFFFF \"abcd\"", Play("key F7", "screen"));
+        // A notes file that is locked at the start isn't overwritten by the next edit.
+        string permanent = Path.Combine(NotesFolder, "permanent.txt");
+        FileStream locked = null;
+        Restart(() =>
+        {
+            File.WriteAllText(permanent, "kept");
+            locked = File.Open(permanent, FileMode.Open, FileAccess.Read, FileShare.None);
+        });
+        locked.Dispose();
+        Play("key F7", "click 315 149", "click 300 180", "type z");
+        Assert.Equal("kept", Notes("permanent.txt"));
     }
 
     [Fact]
