@@ -1190,7 +1190,7 @@ public sealed class NotesUi
             int selEnd = 0;
             if (hasSelection) GetSelection(text.Length, out selStart, out selEnd);
 
-            float textX = origin.x + 8f - _scrollX;
+            float textX = origin.x + PadX - _scrollX;
             for (int row = 0; row < visible; row++)
             {
                 int index = _scrollY + row;
@@ -1217,13 +1217,13 @@ public sealed class NotesUi
                 }
 
                 DrawRowText(line, textX, rowY, textWidth);
-                DrawMarkers(line, textX, origin.x + 8f, rowY, box.width - 16f);
+                DrawMarkers(line, textX, origin.x + PadX, rowY, box.width - 16f);
                 DrawBoxes(line, textX, rowY);
             }
 
             if (text.Length == 0 && !_editorFocused)
             {
-                GUI.Label(new Rect(origin.x + 8f, origin.y, box.width - 16f, RowH), "Type here..", GetColorStyle(new Color(0.55f, 0.55f, 0.55f, 1f)));
+                GUI.Label(new Rect(origin.x + PadX, origin.y, box.width - 16f, RowH), "Type here..", GetColorStyle(new Color(0.55f, 0.55f, 0.55f, 1f)));
             }
 
             // The caret blinks: it is on for half a second and off for the next half.
@@ -1666,7 +1666,7 @@ public sealed class NotesUi
         // The row is clamped to existing lines, so a click below the text lands on the last line.
         int line = Mathf.Clamp(_scrollY + Mathf.FloorToInt(localY / RowH), 0, lines.Length - 1);
         string row = lines[line];
-        float target = localX - 8f + _scrollX;
+        float target = localX - PadX + _scrollX;
 
         int col = row.Length;
         float previous = 0f;
