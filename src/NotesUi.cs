@@ -294,8 +294,8 @@ public sealed class NotesUi
     {
         // The key includes the message, so a different message from the same place is logged
         // again. An error repeating every frame is logged once.
-        string name = where + ":" + e.GetType().Name + ":" + e.Message;
-        if (_loggedErrors.Add(name))
+        string key = where + ":" + e.GetType().Name + ":" + e.Message;
+        if (_loggedErrors.Add(key))
         {
             PrivateNotesPlugin.Logger.LogError("[" + where + "] " + e);
         }
@@ -500,7 +500,7 @@ public sealed class NotesUi
             {
                 _focusRequest = false;
                 try { GUI.BringWindowToFront(WindowId); }
-                catch (Exception bmiss) { LogOnce("BringWindowToFront", bmiss); }
+                catch (Exception ex) { LogOnce("BringWindowToFront", ex); }
             }
         }
         catch (Exception e)
