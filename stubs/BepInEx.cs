@@ -70,14 +70,6 @@ namespace BepInEx.Unity.IL2CPP
     }
 }
 
-namespace BepInEx.Unity.IL2CPP.Utils
-{
-    // The namespace holds coroutine helpers in BepInEx; the plugin imports it but calls none of them.
-    public static class MonoBehaviourExtensions
-    {
-    }
-}
-
 namespace BepInEx.Logging
 {
     public class ManualLogSource
