@@ -26,7 +26,7 @@ public sealed class PrivateNotesPlugin : BasePlugin
         ToggleKey = Config.Bind("General", "ToggleKey", KeyCode.F7, "Key used to open or close the 'Private Notes' window. Can also be changed in the Settings tab.");
         MenuColor = Config.Bind("General", "MenuColor", "default", "Menu color as a 6-digit hex code such as 132ED1, or 'default'. Can also be changed in the Settings tab.");
         // BepInEx keeps values outside 0.05 to 1 within that range.
-        MenuOpacity = Config.Bind("General", "MenuOpacity", 0.93f, new BepInEx.Configuration.ConfigDescription("Transparency of the menu BACKGROUND from 0.05 (almost see-through) to 1 (solid). Can also be changed in the Settings tab.", new BepInEx.Configuration.AcceptableValueRange<float>(0.05f, 1f)));
+        MenuOpacity = Config.Bind("General", "MenuOpacity", 0.93f, new ConfigDescription("Transparency of the menu BACKGROUND from 0.05 (almost see-through) to 1 (solid). Can also be changed in the Settings tab.", new AcceptableValueRange<float>(0.05f, 1f)));
         // Ui must exist before the input patches and the behaviour start reading it.
         Ui = new NotesUi();
         InputBlocker.Install();
